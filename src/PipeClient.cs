@@ -152,7 +152,7 @@ namespace MimeTor
                 PipeFromServer = new NamedPipeClientStream(".", PipeNameFromServer, PipeDirection.In, PipeOptions.Asynchronous);
                 Task connectTaskHolder = ConnectAndMonitorPipes();
                 connectTaskHolder.Wait();
-                return connectTaskHolder.IsCompletedSuccessfully;
+                return connectTaskHolder.Status == TaskStatus.RanToCompletion;
             }
             catch (Exception ex)
             {
@@ -330,6 +330,7 @@ namespace MimeTor
                     {
                         /* handle msg */
                         PipeData? pipeData = JsonConvert.DeserializeObject<PipeData>(msg);
+                        OnPipeDataReceived(new PipeDataEventArgs(pipeData.message, pipeData.clientId, pipeData.modifier1, pipeData.modifier2, pipeData.modifier3));
                         
                         // Only the notices and the browser prompt depend on this session check.
                         // The messages below are handled in any session, and some repeat the check

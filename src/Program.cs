@@ -37,14 +37,14 @@ namespace MimeTor
             
             // The user SID in the file name gives each user on the machine a separate log.
             LoggingConfiguration.InitializeLogger(Path.Combine(AppContext.BaseDirectory, $"MimeTorGUI{GetUserSID()}.log"));
-            var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
+            var levelSwitch = LoggingConfiguration.LevelSwitch;
             if (enableLogging.ToLower() == "true")
             {
-                levelSwitch.MinimumLevel = LogEventLevel.Information;
+                levelSwitch.MinimumLevel = LogEventLevel.Debug;
             }
             else
             {
-                levelSwitch.MinimumLevel = LogEventLevel.Debug;
+                levelSwitch.MinimumLevel = LogEventLevel.Information;
             }
             Log.ForContext("Tag", logTag).Debug("Logging Enabled: " + enableLogging);
 
@@ -185,7 +185,15 @@ namespace MimeTor
         public static string GetUserSID()
         {
             using var windowsIdentity = WindowsIdentity.GetCurrent();
-            return windowsIdentity.User?.Value!;
+            try
+            {
+                return windowsIdentity.User?.Value!;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no SIDs; the user name keeps the logs apart there.
+                return Environment.UserName;
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using DnsClient;
+using DnsClient.Protocol;
 using Serilog;
 using Serilog.Sinks.File;
 using System;
@@ -46,7 +47,7 @@ namespace MimeTor
         {
             try
             {
-                var client = new LookupClient(NameServer.Cloudflare);
+                var client = new LookupClient(IPAddress.Parse(Properties.Settings.Default.NAME_SERVER));
                 var result = client.Query(hostName, QueryType.SOA, QueryClass.IN);
 
 
