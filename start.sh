@@ -1,14 +1,20 @@
 #!/usr/bin/env bash
-# Builds the tray client, lays the installer's setup where it is missing and starts the program
-# under Mono beside this machine's stand-ins (see README).
+# Builds the tray client, lays the installer's setup where it is missing, starts the stand-in
+# servers and starts the program under Mono beside the Windows stand-ins (see README).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 out=$here/src/bin/Release/net48
+state=${MIMETOR_STATE:-/tmp/mimetor}
 dotnet build "$here/src" -c Release -v q -nologo
 python3 "$here/stubs/setup.py"
+mkdir -p "$state"
+[ -f "$state/server.json" ] || cp "$here/stubs/management_data.json" "$state/server.json"
+python3 "$here/stubs/management_server.py" --data "$state/server.json" >> "$state/server.log" 2>&1 &
+trap 'kill $(jobs -p) 2>/dev/null' EXIT
 export MONO_IOMAP=all PATH="$here/stubs/bin:$PATH" LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 cd "$out"
 if [ -z "$DISPLAY" ]; then
-    exec xvfb-run -a env LD_PRELOAD="$out/libwininet.so" mono MimeTor.exe
+    xvfb-run -a env LD_PRELOAD="$out/libwininet.so" mono MimeTor.exe
+else
+    LD_PRELOAD="$out/libwininet.so" mono MimeTor.exe
 fi
-LD_PRELOAD="$out/libwininet.so" exec mono MimeTor.exe

@@ -11,25 +11,22 @@ REG_PATH = r"SOFTWARE\MimeTor"
 UNINSTALL_PATH = r"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MimeTor"
 
 
-def encrypt(plain):
-    """Base64 of a random IV and the AES-256-CBC (PKCS7) cipher text of the UTF-8 value."""
-    iv = os.urandom(16)
+def encrypt(plain, iv=None):
+    """Base64 of the IV (random unless given) and the AES-256-CBC (PKCS7) cipher text of the UTF-8
+    value."""
+    iv = iv or os.urandom(16)
     padder = padding.PKCS7(128).padder()
     data = padder.update(plain.encode()) + padder.finalize()
     encryptor = Cipher(algorithms.AES(KEY), modes.CBC(iv)).encryptor()
     return base64.b64encode(iv + encryptor.update(data) + encryptor.finalize()).decode()
 
 
-def decrypt(text):
-    data = base64.b64decode(text)
-    decryptor = Cipher(algorithms.AES(KEY), modes.CBC(data[:16])).decryptor()
-    unpadder = padding.PKCS7(128).unpadder()
-    return (unpadder.update(decryptor.update(data[16:]) + decryptor.finalize()) + unpadder.finalize()).decode()
-
-
-def config_ini(settings):
-    """config.ini text: a [Settings] section with every value encrypted."""
-    return "[Settings]\n" + "".join(f"{name} = {encrypt(value)}\n" for name, value in settings.items())
+def config_ini(settings, stable=False):
+    """config.ini text: a [Settings] section with every value encrypted; stable text takes each
+    IV from its value, so the same settings give the same bytes."""
+    return "[Settings]\n" + "".join(
+        f"{name} = {encrypt(value, hashlib.sha256(value.encode()).digest()[:16] if stable else None)}\n"
+        for name, value in settings.items())
 
 
 def registry_file(key_path, hive="LocalMachine"):

@@ -1,3 +1,9 @@
+using System.Net.Sockets;
+using Xunit;
+
+// The tests share the registry, config.ini and the stand-ins' ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MimeTor.Tests
 {
     /// <summary>
@@ -9,5 +15,25 @@ namespace MimeTor.Tests
 
         private static string FindRoot(string folder) =>
             File.Exists(Path.Combine(folder, "start.sh")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/')));
+
+        /// <summary>
+        /// Waits up to 10 s for a stand-in to listen on the port of this machine.
+        /// </summary>
+        public static void WaitForPort(int port)
+        {
+            for (int attempt = 0; attempt < 100; attempt++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("Nothing listens on port " + port);
+        }
     }
 }
