@@ -12,6 +12,7 @@ mkdir -p "$state"
 python3 "$here/stubs/management_server.py" --data "$state/server.json" >> "$state/server.log" 2>&1 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 export MONO_IOMAP=all PATH="$here/stubs/bin:$PATH" LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+sc.exe query MimeTor | grep -q RUNNING || sc.exe start MimeTor > /dev/null
 cd "$out"
 if [ -z "$DISPLAY" ]; then
     xvfb-run -a env LD_PRELOAD="$out/libwininet.so" mono MimeTor.exe

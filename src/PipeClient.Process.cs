@@ -15,7 +15,10 @@ namespace MimeTor
             {
                 try
                 {
-                    return process.MainModule.FileName;
+                    // Under Mono a managed program's main module is the runtime; its own file is
+                    // one of its modules.
+                    var module = process.Modules.Cast<ProcessModule>().FirstOrDefault(m => string.Equals(m.ModuleName, exeName, StringComparison.OrdinalIgnoreCase));
+                    return (module ?? process.MainModule).FileName;
                 }
                 catch (Exception ex)
                 {

@@ -15,16 +15,15 @@ namespace MimeTor.Tests
         public const string License = "TESTLIC001";
         public const string DeviceCid = "device-0001";
         public const string KeyCid = "key-0001";
-        public static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MimeTor", "config.ini");
+        public static string ConfigPath => ConfigBackup.ConfigPath;
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "mimetor-server-" + Guid.NewGuid());
-        private readonly byte[]? _savedConfig = File.Exists(ConfigPath) ? File.ReadAllBytes(ConfigPath) : null;
+        private readonly ConfigBackup _configBackup = new ConfigBackup();
         private Process? _process;
 
         public ManagementServer()
         {
             Directory.CreateDirectory(_folder);
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             Write(0, true);
             Start();
         }
@@ -87,8 +86,7 @@ namespace MimeTor.Tests
         public void Dispose()
         {
             Stop();
-            if (_savedConfig != null)
-                File.WriteAllBytes(ConfigPath, _savedConfig);
+            _configBackup.Dispose();
         }
     }
 }

@@ -35,5 +35,14 @@ namespace MimeTor.Tests
             }
             throw new TimeoutException("Nothing listens on port " + port);
         }
+
+        /// <summary>
+        /// Waits up to 10 s for a file (a stand-in's socket) to appear.
+        /// </summary>
+        public static void WaitForFile(string path)
+        {
+            for (int attempt = 0; attempt < 100 && !File.Exists(path); attempt++)
+                Thread.Sleep(100);
+        }
     }
 }
