@@ -1,4 +1,5 @@
 using System.Net;
+using DnsClient;
 using System.Net.Sockets;
 using Microsoft.Win32;
 using Serilog;
@@ -20,14 +21,15 @@ namespace MimeTor
         }
 
         /// <summary>
-        /// Resolves the proxy host; a new address replaces the host part of CachedIP, keeping its
+        /// Resolves the proxy host through the NAME_SERVER setting; a new address replaces the host part of CachedIP, keeping its
         /// port, and restarts the service.
         /// </summary>
         public void DoCheckDNS()
         {
             try
             {
-                string address = Dns.GetHostAddresses(_proxyHost).First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
+                var lookup = new LookupClient(IPAddress.Parse(Properties.Settings.Default.NAME_SERVER));
+                string address = lookup.GetHostEntry(_proxyHost).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH, true))
                 {
                     string[] cachedIP = ((string)key.GetValue("CachedIP") ?? "").Split(':');

@@ -19,17 +19,7 @@ namespace MimeTor.Tests
         {
             Sc("start");
             Repository.WaitForFile(Path.Combine(Path.GetTempPath(), "CoreFxPipe_PipeFromMimeTorServer"));
-            var trayReady = new ManualResetEventSlim();
-            var uiThread = new Thread(() =>
-            {
-                Globals.TrayStatusAndMenu = new TrayStatusAndMenu();
-                Globals.TrayStatusAndMenu.Initialize();
-                trayReady.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            uiThread.SetApartmentState(ApartmentState.STA);
-            uiThread.Start();
-            trayReady.Wait();
+            Tray.Start();
             Globals.pipeClient = new PipeClient();
             Globals.pipeClient.PipeDataReceived += (sender, e) => Received.Add(e);
             Globals.pipeClient.AddCommandToOutputQueue(PipeMessage.CHECK_CENTRIFUGO);

@@ -32,8 +32,7 @@ namespace MimeTor.Tests
             using (RegistryKey key = ManagementServer.Activate())
                 key.DeleteValue("IsThisVersionPosted", false);
             File.WriteAllText(ManagementServer.ConfigPath, "[Settings]\n");
-            Globals.TrayStatusAndMenu = new TrayStatusAndMenu();
-            Globals.TrayStatusAndMenu.Initialize();
+            Tray.Start();
 
             Assert.True(MimeTorContext.updateConfig());
             var config = new FileIniDataParser().ReadFile(ManagementServer.ConfigPath);
