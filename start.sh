@@ -10,6 +10,14 @@ python3 "$here/stubs/setup.py"
 mkdir -p "$state"
 [ -f "$state/server.json" ] || cp "$here/stubs/management_data.json" "$state/server.json"
 python3 "$here/stubs/management_server.py" --data "$state/server.json" >> "$state/server.log" 2>&1 &
+# A proxy in the test zone mimetor.test gets its authoritative name server (stubs/dns_server.sh).
+proxy_host=$(python3 -c 'import sys, configparser; sys.path.insert(0, sys.argv[1]); import winhost
+c = configparser.ConfigParser(); c.read(sys.argv[2]); print(winhost.decrypt(c["Settings"]["proxy"]).split(":")[0])' \
+    "$here/stubs" /usr/share/MimeTor/config.ini)
+if [[ $proxy_host == *.mimetor.test ]]; then
+    [ -f "$state/dns-hosts" ] || echo "127.0.0.2 $proxy_host" > "$state/dns-hosts"
+    "$here/stubs/dns_server.sh" "$state/dns-hosts" >> "$state/dns.log" 2>&1 &
+fi
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 export MONO_IOMAP=all PATH="$here/stubs/bin:$PATH" LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 sc.exe query MimeTor | grep -q RUNNING || sc.exe start MimeTor > /dev/null

@@ -21,6 +21,13 @@ def encrypt(plain, iv=None):
     return base64.b64encode(iv + encryptor.update(data) + encryptor.finalize()).decode()
 
 
+def decrypt(text):
+    data = base64.b64decode(text)
+    decryptor = Cipher(algorithms.AES(KEY), modes.CBC(data[:16])).decryptor()
+    unpadder = padding.PKCS7(128).unpadder()
+    return (unpadder.update(decryptor.update(data[16:]) + decryptor.finalize()) + unpadder.finalize()).decode()
+
+
 def config_ini(settings, stable=False):
     """config.ini text: a [Settings] section with every value encrypted; stable text takes each
     IV from its value, so the same settings give the same bytes."""
