@@ -6,10 +6,12 @@ here=$(cd "$(dirname "$0")" && pwd)
 out=$here/src/bin/Release/net48
 state=${MIMETOR_STATE:-/tmp/mimetor}
 dotnet build "$here/src" -c Release -v q -nologo
+dotnet build "$here/stubs/Installer" -c Release -v q -nologo
 python3 "$here/stubs/setup.py"
 mkdir -p "$state"
 [ -f "$state/server.json" ] || cp "$here/stubs/management_data.json" "$state/server.json"
-python3 "$here/stubs/management_server.py" --data "$state/server.json" >> "$state/server.log" 2>&1 &
+python3 "$here/stubs/management_server.py" --data "$state/server.json" \
+    --installer "$here/stubs/Installer/bin/Release/net48/MimeTorSetup.exe" >> "$state/server.log" 2>&1 &
 # A proxy in the test zone mimetor.test gets its authoritative name server (stubs/dns_server.sh).
 proxy_host=$(python3 -c 'import sys, configparser; sys.path.insert(0, sys.argv[1]); import winhost
 c = configparser.ConfigParser(); c.read(sys.argv[2]); print(winhost.decrypt(c["Settings"]["proxy"]).split(":")[0])' \

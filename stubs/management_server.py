@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the management server that ERPConnector talks to, on 127.0.0.1 over plain http.
     management_server.py --data devices.json [--port 8040 ...] [--clock-shift SECONDS]
+                         [--installer stubs/Installer/bin/.../MimeTorSetup.exe]
 The data file, read anew for every request, holds:
     {"devices": {"<device_cid>": {"key_cid": "...", "public_key": "<PEM>",
                                   "config": {"proxy": "host:port", "credentials": "user:pass",
@@ -10,7 +11,8 @@ Endpoints: orbit/mimetor/register/ (the licence server: always refuses, 404); cl
 clock, shifted by clock_shift seconds; 503 when "clock" is false); and, behind a v4.public PASETO
 token that the device's key signed and whose nbf/exp hold on its clock (401 otherwise),
 orbit/mimetor/config/<cid>, config_updated/<cid> (records the posted SysInfo in
-<data>.posted.jsonl) and latest_version/<cid>."""
+<data>.posted.jsonl) and latest_version/<cid>. downloads/<file> serves the installer stand-in with
+"MIMETOR-VERSION:<latest_version>" appended."""
 import argparse, base64, json, os, struct, sys, threading, time
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -23,6 +25,7 @@ parser = argparse.ArgumentParser()
 parser.add_argument("--data", required=True)
 parser.add_argument("--port", type=int, action="append")
 parser.add_argument("--clock-shift", type=float, default=0)
+parser.add_argument("--installer")
 args = parser.parse_args()
 
 
@@ -93,6 +96,14 @@ class Handler(BaseHTTPRequestHandler):
                 "dst_from": None, "dst_offset": 0, "dst_until": None, "raw_offset": 0, "timezone": "Etc/UTC",
                 "unixtime": int(now.timestamp()), "utc_datetime": now.isoformat(), "utc_offset": "+00:00",
                 "week_number": now.isocalendar()[1]}), "application/json")
+        if self.path.startswith("/downloads/") and args.installer:
+            with open(args.installer, "rb") as f:
+                payload = f.read() + ("MIMETOR-VERSION:" + data().get("latest_version", "1.0.0")).encode()
+            self.send_response(200)
+            self.send_header("Content-Type", "application/octet-stream")
+            self.send_header("Content-Length", str(len(payload)))
+            self.end_headers()
+            return self.wfile.write(payload)
         if self.path.startswith("/orbit/mimetor/config/"):
             device = self.device("/orbit/mimetor/config/")
             if device:

@@ -33,9 +33,10 @@ namespace MimeTor.Tests
         public string PostedPath => DataPath + ".posted.jsonl";
 
         /// <summary>
-        /// Rewrites the server's data: its clock shift and whether its clock answers.
+        /// Rewrites the server's data: its clock shift, whether its clock answers and the version
+        /// it offers.
         /// </summary>
-        public void Write(double clockShift, bool clock)
+        public void Write(double clockShift, bool clock, string latestVersion = "1.0.0")
         {
             var data = new
             {
@@ -48,7 +49,7 @@ namespace MimeTor.Tests
                         config = new Dictionary<string, string> { ["proxy"] = "proxyserver:8080", ["credentials"] = "filteruser:secret", ["enable-logging"] = "true" }
                     }
                 },
-                latest_version = "1.0.0",
+                latest_version = latestVersion,
                 clock_shift = clockShift,
                 clock
             };
@@ -70,7 +71,7 @@ namespace MimeTor.Tests
 
         public void Start()
         {
-            _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repository.Root, "stubs", "management_server.py")}\" --data \"{DataPath}\" --port 5938") { UseShellExecute = false });
+            _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repository.Root, "stubs", "management_server.py")}\" --data \"{DataPath}\" --port 5938 --installer \"{Path.Combine(Repository.Root, "stubs", "Installer", "bin", "Debug", "net48", "MimeTorSetup.exe")}\"") { UseShellExecute = false });
             Repository.WaitForPort(5938);
         }
 

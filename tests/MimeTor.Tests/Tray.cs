@@ -15,6 +15,7 @@ namespace MimeTor.Tests
                 {
                     Globals.TrayStatusAndMenu = new TrayStatusAndMenu();
                     Globals.TrayStatusAndMenu.Initialize();
+                    uiContext = SynchronizationContext.Current;
                     trayReady.Set();
                     Application.Run();
                 }) { IsBackground = true };
@@ -25,6 +26,30 @@ namespace MimeTor.Tests
             return true;
         });
 
+        private static SynchronizationContext uiContext;
+
         public static void Start() => _ = started.Value;
+
+        /// <summary>
+        /// Runs the action on the tray's UI thread, as the program runs its start-up.
+        /// </summary>
+        public static void Invoke(Action action)
+        {
+            Start();
+            Exception? error = null;
+            uiContext.Send(_ =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            }, null);
+            if (error != null)
+                throw error;
+        }
     }
 }
