@@ -66,6 +66,28 @@ namespace MimeTor.Tests
         }
 
         [Fact]
+        public void EnableNotificationsRemovesTheKeyAndRemindMeLaterCloses()
+        {
+            const string notificationsKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\C:/ProgramData/MimeTor/Mimetor.exe";
+            Registry.CurrentUser.CreateSubKey(notificationsKeyPath).Dispose();
+            _server.Write(0, true, "1.2.0");
+            new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
+            var prompt = WaitForPrompt();
+            var enableButton = (Button)typeof(UpdateMimeTor).GetField("btnEnableNotifications", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt);
+            Assert.True((bool)prompt.Invoke(new Func<bool>(() => enableButton.Enabled)));
+
+            prompt.Invoke(new Action(enableButton.PerformClick));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(notificationsKeyPath));
+            Assert.False((bool)prompt.Invoke(new Func<bool>(() => enableButton.Enabled)));
+
+            var remindButton = (Button)typeof(UpdateMimeTor).GetField("btnRemind", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt);
+            prompt.Invoke(new Action(remindButton.PerformClick));
+            Thread.Sleep(500);
+            Assert.Empty(Application.OpenForms.OfType<UpdateMimeTor>());
+            Assert.False(File.Exists(installerPath));
+        }
+
+        [Fact]
         public void TheNextStartAfterAnUpgradeCleansUp()
         {
             using (RegistryKey key = MimeTorKey())
