@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the management server that ERPConnector talks to, on 127.0.0.1 over plain http.
-    management_server.py --data devices.json [--port 8040 ...] [--clock-shift SECONDS]
+    management_server.py --data devices.json [--port 5938 ...] [--clock-shift SECONDS]
                          [--installer stubs/Installer/bin/.../MimeTorSetup.exe]
 The data file, read anew for every request, holds:
     {"devices": {"<device_cid>": {"key_cid": "...", "public_key": "<PEM>",
@@ -129,7 +129,7 @@ class Handler(BaseHTTPRequestHandler):
 
 
 lock = threading.Lock()
-servers = [ThreadingHTTPServer(("127.0.0.1", port), Handler) for port in args.port or [8040]]
+servers = [ThreadingHTTPServer(("127.0.0.1", port), Handler) for port in args.port or [5938]]
 for server in servers[1:]:
     threading.Thread(target=server.serve_forever, daemon=True).start()
 print("management server stand-in on ports", [s.server_address[1] for s in servers], flush=True)

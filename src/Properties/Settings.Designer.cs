@@ -117,7 +117,7 @@ namespace MimeTor.Properties {
         /// Host of the remote-support portal.
         /// </summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("localhost")]
+        [global::System.Configuration.DefaultSettingValueAttribute("127.0.0.2")]
         public string REMOTE_SUPPORT_URL {
             get {
                 return ((string)(this["REMOTE_SUPPORT_URL"]));

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace MimeTor.Tests
 {
     /// <summary>
@@ -15,6 +17,17 @@ namespace MimeTor.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             if (_saved == null)
                 File.WriteAllText(ConfigPath, "[Settings]\n");
+        }
+
+        /// <summary>
+        /// Writes config.ini with the values encrypted, as the installer stand-in does.
+        /// </summary>
+        public static void Write(string proxy, string credentials, string enableLogging)
+        {
+            string script = "import sys; sys.path.insert(0, sys.argv[1]); import winhost; "
+                + "open(sys.argv[2], 'w').write(winhost.config_ini({'proxy': sys.argv[3], 'credentials': sys.argv[4], 'enable-logging': sys.argv[5]}))";
+            using (var process = Process.Start(new ProcessStartInfo("python3", $"-c \"{script}\" \"{Path.Combine(Repository.Root, "stubs")}\" \"{ConfigPath}\" {proxy} {credentials} {enableLogging}") { UseShellExecute = false }))
+                process.WaitForExit();
         }
 
         public void Dispose()
