@@ -17,6 +17,9 @@ namespace MimeTor.Tests
 
         public FilterService()
         {
+            // A service left running from before, and its log, are not this run's.
+            Sc("stop");
+            File.Delete(LogPath);
             Sc("start");
             Repository.WaitForFile(Path.Combine(Path.GetTempPath(), "CoreFxPipe_PipeFromMimeTorServer"));
             Tray.Start();

@@ -87,6 +87,10 @@ namespace MimeTor.Tests
                 var config = new FileIniDataParser().ReadFile(ManagementServer.ConfigPath);
                 Assert.Equal("filteruser:secret", EncryptionManager.decrypt(config["Settings"]["credentials"]));
                 Assert.NotEqual(pid, FilterService.ServicePid());
+                // The handler restarts the service once more when its loop ends, and only then does
+                // the client reconnect: the server and config.ini stay until a message gets through.
+                FilterService.Send("CLOSE_GUI");
+                _service.Next(PipeMessage.CLOSE_GUI);
             }
         }
 
