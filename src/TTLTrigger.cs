@@ -171,8 +171,8 @@ namespace MimeTor
                         await Task.Delay(delay);
 
                         OnTtlTriggered?.Invoke();
-                        // Clearing the event makes handlers fire once. Later passes still wait,
-                        // but invoke nothing.
+                        // Clearing the event makes handlers fire once, and the loop ends below:
+                        // a handler that goes on monitoring starts a trigger of its own.
                         OnTtlTriggered = null;
 
                     }
@@ -183,10 +183,9 @@ namespace MimeTor
                         Log.ForContext("Tag", logTag).Debug(ex.Message + "\nCannot calculate DNS TTL, MimeTor will not restart on TTL expiration");
                         break;
                     }
-                    Thread.Sleep(1000);
+                    break;
                 }
-                // A connected pass sleeps 2 s in total. Offline, the connection is polled every
-                // second.
+                // Offline, the connection is polled every second.
                 Thread.Sleep(1000);
             }
         }

@@ -39,8 +39,7 @@ namespace MimeTor.Tests
                 key.SetValue("CachedIP", "127.0.0.2:8080");
             Globals.ISREADY = true;
 
-            // Off the test's own thread, as the program runs it on its UI thread: the trigger's wait
-            // loop never ends.
+            // Off the test's own thread, as the program runs it on its UI thread.
             new Thread(() => new DNSTTLManager("proxy.mimetor.test").DoMonitor()) { IsBackground = true }.Start();
             Thread.Sleep(500);
             File.WriteAllText(HostsPath, "127.0.0.3 proxy.mimetor.test\n");
@@ -52,6 +51,21 @@ namespace MimeTor.Tests
             Assert.Contains("timeTillTrigger = 00:00:02", File.ReadAllText(LogPath));
             Assert.Equal("127.0.0.3:8080", Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH).GetValue("CachedIP"));
             Assert.Contains("RUNNING", FilterService.Sc("query"));
+        }
+
+        [Fact]
+        public void AFiredTriggerLeavesTheUIThreadFree()
+        {
+            int fired = 0;
+            // On the tray's UI thread, where MimeTorContext starts the monitor.
+            Tray.Invoke(() => new TTLTrigger("proxy.mimetor.test").OnTtlTriggered += () => fired++);
+            for (int wait = 0; wait < 50 && fired == 0; wait++)
+                Thread.Sleep(100);
+            var uiWait = Stopwatch.StartNew();
+            Tray.Invoke(() => { });
+
+            Assert.Equal(1, fired);
+            Assert.InRange(uiWait.ElapsedMilliseconds, 0, 500);
         }
 
         [Fact]

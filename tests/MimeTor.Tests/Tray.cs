@@ -14,7 +14,9 @@ namespace MimeTor.Tests
                 var uiThread = new Thread(() =>
                 {
                     Globals.TrayStatusAndMenu = new TrayStatusAndMenu();
-                    Globals.TrayStatusAndMenu.Initialize();
+                    // It reads config.ini once: a bare one stands in where the machine has none.
+                    using (new ConfigBackup())
+                        Globals.TrayStatusAndMenu.Initialize();
                     uiContext = SynchronizationContext.Current;
                     trayReady.Set();
                     Application.Run();
