@@ -112,7 +112,7 @@ namespace MimeTor
         {
             // Straight and typographic single quotes are doubled so the name stays one quoted
             // literal: Bob's becomes 'Bob''s'.
-            string psCommand = "Set-DnsClientServerAddress -InterfaceAlias '" + Regex.Replace(ActiveAdapter.Name, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'-ResetServerAddresses";
+            string psCommand = "Set-DnsClientServerAddress -InterfaceAlias '" + Regex.Replace(ActiveAdapter.Name, "['\u2018\u2019\u201A\u201B]", "$0$0") + "' -ResetServerAddresses";
 
             using (var process = new Process())
             {

@@ -103,12 +103,12 @@ namespace MimeTor
         // function to read/write to the registry values
         private void SaveKeyCid(string cid)
         {
-            var registryKey = Registry.LocalMachine.OpenSubKey(_registryPath, true);
+            using var registryKey = Registry.LocalMachine.CreateSubKey(_registryPath);
             registryKey.SetValue("KeyCid", cid);
         }
         private void SaveDeviceCid(string cid)
         {
-            var registryKey = Registry.LocalMachine.OpenSubKey(_registryPath, true);
+            using var registryKey = Registry.LocalMachine.CreateSubKey(_registryPath);
             registryKey.SetValue("DeviceCid", cid);
         }
 
@@ -874,7 +874,7 @@ namespace MimeTor
         {
             try
             {
-                var key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MimeTor");
+                using var key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MimeTor");
                 return key.GetValue("DisplayVersion").ToString();
             }
             catch (Exception e)

@@ -105,6 +105,7 @@ namespace MimeTor {
                     {
                         val.ShowDialog();
                     }
+                    Globals.MimeTorUpdater = new MimeTorUpdater(null);
                 }
 
 
@@ -149,8 +150,8 @@ namespace MimeTor {
                 }
 
 
-                // Runs the endless pipe reconnect loop off the UI thread.
-                Thread clientThread = new Thread(LaunchPipeClient);
+                // Runs the pipe reconnect loop off the UI thread until the session ends.
+                Thread clientThread = new Thread(() => LaunchPipeClient(cancellationTokenSource.Token));
 
                 clientThread.Start();
 
@@ -212,8 +213,8 @@ namespace MimeTor {
                     }
                 });
 
-                // Cancels, then waits for the pipe thread, and only after Join returns does it
-                // close the app.
+                // Cancels, which ends the pipe session and the reconnect loop, then waits for the
+                // pipe thread, and only after Join returns does it close the app.
                 SystemEvents.SessionEnding += new SessionEndingEventHandler((object sender, SessionEndingEventArgs e) =>
                 {
                     if (e.Reason == SessionEndReasons.Logoff)
@@ -232,18 +233,18 @@ namespace MimeTor {
         }
 
         /// <summary>
-        /// Never returns. It checks the pipe every second and re-initialises it with a fresh token
-        /// source whenever it is disconnected.
+        /// Returns once token is cancelled. It checks the pipe every second and re-initialises it
+        /// with a fresh token source, linked to token, whenever it is disconnected.
         /// </summary>
-        static private void LaunchPipeClient()
+        static private void LaunchPipeClient(CancellationToken token)
         {
-            Globals.pipeClient.InitializePipes(new CancellationTokenSource());
+            Globals.pipeClient.InitializePipes(CancellationTokenSource.CreateLinkedTokenSource(token));
         
-            while (true)
+            while (!token.IsCancellationRequested)
             {
                 if (!Globals.pipeClient.IsConnected()) {
 
-                    Globals.pipeClient.InitializePipes(new CancellationTokenSource());
+                    Globals.pipeClient.InitializePipes(CancellationTokenSource.CreateLinkedTokenSource(token));
                 }
 
                 Thread.Sleep(1000);
@@ -278,7 +279,7 @@ namespace MimeTor {
             // missing nothing happens.
             string upgrading = (String)Registry.LocalMachine
                                      .OpenSubKey(Settings.Default.REG_PATH, true)
-                                     .GetValue("Upgrading");
+                                     ?.GetValue("Upgrading");
 
             if (upgrading != null) {
                 if (upgrading == "Done"){

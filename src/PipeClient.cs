@@ -64,8 +64,8 @@ namespace MimeTor
         // Destructor
         ~PipeClient()
         {
-            PipeFromServer.Close();
-            PipeToServer.Close();
+            PipeFromServer?.Close();
+            PipeToServer?.Close();
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -104,7 +104,7 @@ namespace MimeTor
         {
             try {
                 // Each connect waits up to 3000 ms. A timeout throws and lands in the catch below,
-                // where it is logged only at Debug.
+                // where it is logged only at Debug and thrown on, so InitializePipes returns false.
                 Log.ForContext("Tag", logTag).Information("Attempting to connect to pipe server...");
 
                 // Connect to the pipes
@@ -134,6 +134,7 @@ namespace MimeTor
             catch (Exception ex)
             {
                 Log.ForContext("Tag", logTag).Debug("Error: " + ex.Message);
+                throw;
             }
         }
         /**
@@ -148,6 +149,8 @@ namespace MimeTor
             try
             {
                 Log.ForContext("Tag", logTag).Information("Connecting PipeToMimeTorServer to server");
+                PipeToServer?.Dispose();
+                PipeFromServer?.Dispose();
                 PipeToServer = new NamedPipeClientStream(".", PipeNameToServer, PipeDirection.Out, PipeOptions.Asynchronous);
                 PipeFromServer = new NamedPipeClientStream(".", PipeNameFromServer, PipeDirection.In, PipeOptions.Asynchronous);
                 Task connectTaskHolder = ConnectAndMonitorPipes();
@@ -262,15 +265,15 @@ namespace MimeTor
                 // serialized without formatting has none.
                 using (StreamReader sr = new StreamReader(pipeFromServer))
                 {
+                    // One delay for the whole session completes only when the token is cancelled.
+                    Task cancellationTask = Task.Delay(Timeout.Infinite, token);
                     while (!token.IsCancellationRequested && pipeFromServer.IsConnected)
                     {
                         try
                         {
-                            // ReadLineAsync takes no token here, so the read is raced against a
-                            // delay that completes only when the token is cancelled. On
-                            // cancellation the pending read is abandoned.
+                            // ReadLineAsync takes no token here, so the read is raced against
+                            // the delay above. On cancellation the pending read is abandoned.
                             Task<string> readLineTask = sr.ReadLineAsync();
-                            Task cancellationTask = Task.Delay(Timeout.Infinite, token);
 
                             if (await Task.WhenAny(readLineTask, cancellationTask) == cancellationTask)
                             {
@@ -458,7 +461,7 @@ namespace MimeTor
                         // The key under HKLM is opened for writing. A missing key gives null and a
                         // refused one throws. Either case ends in the catch below, and the pass
                         // repeats.
-                        RegistryKey mlRootKey = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH, true);
+                        using RegistryKey mlRootKey = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH, true);
                         String deviceGuid = (string)mlRootKey.GetValue("License");
                         string subdomain = "";
 

@@ -72,7 +72,9 @@ namespace MimeTor
 
                 try
                 {
-                    var username = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem").Get().Cast<System.Management.ManagementBaseObject>().First()["UserName"] as string;
+                    using var searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                    using var results = searcher.Get();
+                    var username = results.Cast<System.Management.ManagementBaseObject>().First()["UserName"] as string;
 
                     // A null UserName counts as logged on, as in a remote session with nobody at
                     // the console.
@@ -109,7 +111,6 @@ namespace MimeTor
             }
 
             mutex.ReleaseMutex();
-            GC.KeepAlive(mutex);  //I'm not sure if this statement is needed here.  Seems to work fine without it.
 
             // Watches the launch directory for the filter executable. FileName in the filter
             // raises the delete and rename events, and Attributes raises Changed.
@@ -131,6 +132,8 @@ namespace MimeTor
             Application.SetCompatibleTextRenderingDefault(false);
             
             Application.Run(new MimeTorContext(configData));
+            // Keeps the mutex, and with it the single-instance check, alive while the program runs.
+            GC.KeepAlive(mutex);
         }
 
         private static void OnChangedFilterExe(object sender, FileSystemEventArgs e)

@@ -17,9 +17,9 @@ namespace MimeTor {
 
             byte[] keyByte = encoding.GetBytes(key);
             byte[] messageBytes = encoding.GetBytes(text);
-            using (var hmacsha256 = new HMACSHA256(messageBytes))
+            using (var hmacsha256 = new HMACSHA256(keyByte))
             {
-                byte[] hashmessage = hmacsha256.ComputeHash(keyByte);
+                byte[] hashmessage = hmacsha256.ComputeHash(messageBytes);
                 // Lowercase hex with no separators, so 64 characters for the 32-byte digest.
                 return BitConverter.ToString(hashmessage).Replace("-", "").ToLower();
             }

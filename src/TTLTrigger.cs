@@ -72,8 +72,9 @@ namespace MimeTor
                                 }
                             }
                         }
-                        // If nothing matched above, servername is still "".
-                        IPAddress[] ipAddresses = Dns.GetHostEntry(servername).AddressList;
+                        // If nothing matched above, servername is still "" and no address is looked
+                        // up for it.
+                        IPAddress[] ipAddresses = servername == "" ? new IPAddress[0] : Dns.GetHostEntry(servername).AddressList;
                         Log.ForContext("Tag", logTag).Information($"Found {ipAddresses.Length} IP Address(es) for {servername}");
                         // Only the first address is used. An empty list throws here and lands in
                         // the 10-minute fallback.
@@ -149,7 +150,7 @@ namespace MimeTor
 
         /// <summary>
         /// Until the first await, this runs on the constructor's thread. While no connection is
-        /// reported, the constructor does not return.
+        /// reported, it waits a second at a time without holding that thread.
         /// </summary>
         private async void InitiateAsync()
         {
@@ -186,7 +187,7 @@ namespace MimeTor
                     break;
                 }
                 // Offline, the connection is polled every second.
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
             }
         }
     }

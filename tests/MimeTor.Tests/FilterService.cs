@@ -7,7 +7,8 @@ namespace MimeTor.Tests
     /// <summary>
     /// The filtering service stand-in, driven through the sc.exe stand-in as the Watchdog drives
     /// it, and the program's pipe client joined to it as MimeTorContext joins it: the tray on a UI
-    /// thread of its own, the CHECK_CENTRIFUGO query and LaunchPipeClient's reconnecting loop.
+    /// thread of its own, the CHECK_CENTRIFUGO query and LaunchPipeClient's reconnecting loop,
+    /// which runs until its session is ended.
     /// </summary>
     public sealed class FilterService : IDisposable
     {
@@ -26,8 +27,28 @@ namespace MimeTor.Tests
             Globals.pipeClient = new PipeClient();
             Globals.pipeClient.PipeDataReceived += (sender, e) => Received.Add(e);
             Globals.pipeClient.AddCommandToOutputQueue(PipeMessage.CHECK_CENTRIFUGO);
+            LaunchPipeClient();
+        }
+
+        private CancellationTokenSource _session;
+        private Thread _pipeThread;
+
+        public void LaunchPipeClient()
+        {
             var launchPipeClient = typeof(MimeTorContext).GetMethod("LaunchPipeClient", BindingFlags.NonPublic | BindingFlags.Static);
-            new Thread(() => launchPipeClient.Invoke(null, null)) { IsBackground = true }.Start();
+            _session = new CancellationTokenSource();
+            _pipeThread = new Thread(() => launchPipeClient.Invoke(null, new object[] { _session.Token })) { IsBackground = true };
+            _pipeThread.Start();
+        }
+
+        /// <summary>
+        /// Ends the session as MimeTorContext does when the user logs off: cancels, then waits
+        /// (here up to 10 s) for the pipe thread. True when it ended.
+        /// </summary>
+        public bool EndSession()
+        {
+            _session.Cancel();
+            return _pipeThread.Join(TimeSpan.FromSeconds(10));
         }
 
         public BlockingCollection<PipeDataEventArgs> Received { get; } = new BlockingCollection<PipeDataEventArgs>();

@@ -1,3 +1,5 @@
+using System.Net.NetworkInformation;
+using System.Reflection;
 using IniParser;
 using Microsoft.Win32;
 using Xunit;
@@ -24,6 +26,19 @@ namespace MimeTor.Tests
             Assert.False(new ConfigUpdater().verifyLicense("ABCDEFGHIJ", ref msg));
             Assert.Equal("Invalid license key. Please check the license and try again.", msg);
             Assert.Equal("Installing", Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH).GetValue("License"));
+        }
+
+        [Fact]
+        public void ClearingTheDnsResetsTheAdaptersServersInOneCommand()
+        {
+            var check = new AlternateDnsCheck();
+            var adapter = NetworkInterface.GetAllNetworkInterfaces().First();
+            typeof(AlternateDnsCheck).GetProperty("ActiveAdapter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(check, adapter);
+            string log = Path.Combine(Path.GetTempPath(), "powershell.log");
+            File.Delete(log);
+
+            Assert.True(check.ClearAlternateDnsAddresses());
+            Assert.EndsWith($" Set-DnsClientServerAddress -InterfaceAlias '{adapter.Name}' -ResetServerAddresses", File.ReadAllLines(log).Last());
         }
 
         [Fact]

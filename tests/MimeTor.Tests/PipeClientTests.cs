@@ -95,6 +95,27 @@ namespace MimeTor.Tests
         }
 
         [Fact]
+        public void EndingTheSessionEndsThePipeThread()
+        {
+            FilterService.Send("CENTRIFUGO_CONNECTED");
+            _service.Next(PipeMessage.CENTRIFUGO_CONNECTED);
+
+            bool ended = _service.EndSession();
+            _service.LaunchPipeClient();
+            Assert.True(ended);
+        }
+
+        [Fact]
+        public void TheFinalizerOfAClientThatNeverConnectedDoesNotThrow()
+        {
+            // The runtime runs it when the client is collected, and an exception there ends the
+            // program (the test host only swallows it).
+            var finalize = typeof(PipeClient).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            finalize.Invoke(new PipeClient(), null);
+        }
+
+        [Fact]
         public void AMalformedLineEndsTheSessionAndTheClientReconnects()
         {
             Func<int> connections = () => File.ReadAllLines(FilterService.LogPath).Count(l => l.EndsWith("client connected to PipeFromMimeTorServer"));
