@@ -157,8 +157,8 @@ namespace MimeTor
         /// </summary>
         private void lblProxyHostname_Paint(object sender, PaintEventArgs e)
         {
-            RegistryKey proxyReg = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH, true);
-            var cachedIp = (string)proxyReg.GetValue("CachedIP");
+            using RegistryKey proxyReg = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH);
+            var cachedIp = (string)proxyReg?.GetValue("CachedIP");
             if (cachedIp == "255.255.255.255:8080")
             {
                 this.lblProxyHostname.Text = "Block All mode";

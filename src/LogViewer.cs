@@ -44,8 +44,8 @@ namespace MimeTor
 
 		private bool IsTailViewerInstalled()
 		{
-			return IsApplicationInRegistry(Registry.LocalMachine.OpenSubKey(registryKey64)) ||
-				   IsApplicationInRegistry(Registry.LocalMachine.OpenSubKey(registryKey32));
+			using RegistryKey? key64 = Registry.LocalMachine.OpenSubKey(registryKey64), key32 = Registry.LocalMachine.OpenSubKey(registryKey32);
+			return IsApplicationInRegistry(key64) || IsApplicationInRegistry(key32);
 		}
 
 		private bool IsApplicationInRegistry(RegistryKey? registryKey)
@@ -74,7 +74,7 @@ namespace MimeTor
 			try
 			{
 				await DownloadFileWithProgressAsync(downloadUrl, destinationPath);
-				InstallTailViewer(destinationPath);
+				await InstallTailViewer(destinationPath);
 			}
 			catch (Exception ex)
 			{
@@ -82,11 +82,11 @@ namespace MimeTor
 			}
 		}
 
-		private void InstallTailViewer(string downloadedFilePath)
+		private async Task InstallTailViewer(string downloadedFilePath)
 		{
 			if (File.Exists(downloadedFilePath))
 			{
-				Process installProcess = new()
+				using Process installProcess = new()
 				{
 					StartInfo = {
 							FileName = downloadedFilePath,
@@ -98,7 +98,7 @@ namespace MimeTor
 
 				installProcess.Start();
 
-				installProcess.WaitForExit();
+				await installProcess.WaitForExitAsync();
 
 				if (IsTailViewerInstalled() == true)
 				{
@@ -197,7 +197,7 @@ namespace MimeTor
 				string tailviewerExe = Path.Combine(installPath, appExeName);
 				if (File.Exists(tailviewerExe))
 				{
-					var tailviewerProcess = new Process();
+					using var tailviewerProcess = new Process();
 					tailviewerProcess.StartInfo.FileName = tailviewerExe;
 					tailviewerProcess.StartInfo.UseShellExecute = false;
 					tailviewerProcess.StartInfo.RedirectStandardOutput = true;
@@ -302,7 +302,7 @@ namespace MimeTor
 					if (bytesRead == 0)
 					{
 						isMoreToRead = false;
-						Globals.TrayStatusAndMenu.ShowDownloadToastWithProgressBar(appName, "Launching...", totalBytes);
+						Globals.TrayStatusAndMenu.ShowDownloadToastWithProgressBar(appName, "Launching...", 1d);
 					}
 					else
 					{

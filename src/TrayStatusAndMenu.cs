@@ -130,9 +130,8 @@ namespace MimeTor
                 String proxyIp = EncryptionManager.decrypt(data.GetKey("Settings.proxy")).Split(new Char[] { ':' })[0];
 
                 // The Mimetor IP comes from a registry value called "CachedIP"
-                String MapleIP = (String)Registry.LocalMachine
-                                             .OpenSubKey(Settings.Default.REG_PATH, true)
-                                             .GetValue("CachedIP");
+                using RegistryKey mimetorKey = Registry.LocalMachine.OpenSubKey(Settings.Default.REG_PATH);
+                String MapleIP = (String)mimetorKey.GetValue("CachedIP");
                 // Only the part before the first ':' of the credentials is shown.
                 loggedInUser = EncryptionManager.decrypt(data.GetKey("Settings.credentials")).Split(new Char[] { ':' })[0];
                 // The flag passed as sslEnabled comes from the enable-logging key. Any value other
@@ -170,7 +169,8 @@ namespace MimeTor
         {
            
             // The TopMost owner form makes the confirmation appear above other windows.
-            DialogResult dr = MessageBox.Show(new Form { TopMost = true }, "Please click Yes to confirm that you are allowing " 
+            using var owner = new Form { TopMost = true };
+            DialogResult dr = MessageBox.Show(owner, "Please click Yes to confirm that you are allowing " 
                                               + Settings.Default.CONTACT_SUPPORT_NAME + " to control your computer, or No to cancel.",
                                               "Please Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
@@ -185,7 +185,7 @@ namespace MimeTor
 
                 // An IPv4 TCP probe to port 443 runs first, so the browser opens only if the
                 // portal answers.
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
              
                 
                 try {
@@ -198,8 +198,8 @@ namespace MimeTor
                 } catch (SocketException exc)
                 {
                     
-                    // Socket error codes other than these two end silently with no browser opened.
-                    // Exceptions that are not SocketException propagate to the caller.
+                    // Any other socket error tells the user the portal is unreachable. Exceptions
+                    // that are not SocketException propagate to the caller.
                     if (exc.NativeErrorCode.Equals(11001))
                     {
                         // The host actually does not have an A record or is unavail
@@ -237,6 +237,11 @@ namespace MimeTor
                                  MessageBoxIcon.Information
                                 );
                             }
+                    }
+                    else
+                    {
+                        MessageBox.Show("The tech support portal is unreachable.  Please connect to a different network for technical support.",
+                                        "MimeTor Notice", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                    
                  }
@@ -327,7 +332,7 @@ namespace MimeTor
             {
                 Visible = true,
                 Icon = Properties.Resources._mimetor_canadian,
-                BalloonTipTitle = "MimeTor",
+                BalloonTipTitle = title,
                 BalloonTipText = message
             };
             toast.ShowBalloonTip(3000);
@@ -350,7 +355,7 @@ namespace MimeTor
             {
                 Visible = true,
                 Icon = Properties.Resources._mimetor_canadian,
-                BalloonTipTitle = "MimeTor",
+                BalloonTipTitle = title,
                 BalloonTipText = message
             };
             toast.ShowBalloonTip(3000);
@@ -370,7 +375,7 @@ namespace MimeTor
             {
                 Visible = true,
                 Icon = Properties.Resources._mimetor_canadian,
-                BalloonTipTitle = "MimeTor",
+                BalloonTipTitle = title,
                 BalloonTipText = message
             };
             toast.ShowBalloonTip(3000);

@@ -30,7 +30,8 @@ namespace MimeTor
             InitializeComponent();
             // A missing REG_PATH key or DisplayVersion value makes this throw, so the form is
             // never built.
-            String currVersion = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH,false).GetValue("DisplayVersion").ToString();
+            using RegistryKey mimetorKey = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH,false);
+            String currVersion = mimetorKey.GetValue("DisplayVersion").ToString();
             string text = $"Your device is running MimeTor {currVersion}. " +
                 $"Click below to upgrade to MimeTor {version}—" +
                 $"installation should take less than a minute.";
@@ -66,9 +67,9 @@ namespace MimeTor
                 "please enable notifications for MimeTor.";
         }
         /// <summary>
-        /// An absent per-app key counts as enabled and any present key as disabled. The key's
-        /// values are never read. A registry error also counts as disabled, so the enable option
-        /// stays offered.
+        /// Windows marks notifications that are turned off with an Enabled value of 0 in the
+        /// per-app key; an absent key or value counts as enabled. A registry error counts as
+        /// disabled, so the enable option stays offered.
         /// </summary>
         private bool areNotificationsEnabled()
         {
@@ -78,7 +79,7 @@ namespace MimeTor
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(keyPath, false))
                 {
-                    if (key == null)
+                    if (key == null || (int)key.GetValue("Enabled", 1) != 0)
                     {
                         Log.ForContext("Tag", logTag).Information("Notifications are enabled");
                         return true;

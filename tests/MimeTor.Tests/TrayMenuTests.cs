@@ -36,6 +36,11 @@ namespace MimeTor.Tests
                 else
                     key.SetValue("CachedIP", cachedIP);
             }
+            return ClickAbout();
+        }
+
+        private static AboutMimeTor ClickAbout()
+        {
             var menu = Field<NotifyIcon>(Globals.TrayStatusAndMenu, "trayIcon").ContextMenuStrip;
             Tray.Invoke(() => menu.Items.Cast<ToolStripItem>().First(item => item.Text == "About MimeTor").PerformClick());
             return Application.OpenForms.OfType<AboutMimeTor>().Single();
@@ -74,6 +79,19 @@ namespace MimeTor.Tests
             var fallback = OpenAbout(null);
             Assert.Equal("Unknown filter", Field<Label>(fallback, "lblProxyHostname").Text);
             Assert.Equal("Unknown IP", Field<string>(fallback, "ipAndPort"));
+        }
+
+        [Fact]
+        public void WithoutTheRegistryKeyTheAboutBoxStillPaints()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(Properties.Settings.Default.REG_PATH, false);
+            var about = ClickAbout();
+            var paint = typeof(AboutMimeTor).GetMethod("lblProxyHostname_Paint", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            var painted = about.BeginInvoke(new Action(() => paint.Invoke(about, new object[] { about, null })));
+            Assert.True(painted.AsyncWaitHandle.WaitOne(5000));
+            about.EndInvoke(painted);
+            Assert.Equal("Unknown filter", Field<Label>(about, "lblProxyHostname").Text);
         }
 
         [Fact]

@@ -65,11 +65,30 @@ namespace MimeTor.Tests
             Assert.Equal("True", MimeTorKey().GetValue("IsUpdateDownloadComplete"));
         }
 
+        private const string notificationsKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\C:/ProgramData/MimeTor/Mimetor.exe";
+
+        private static void SetNotificationsEnabled(int enabled)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(notificationsKeyPath))
+                key.SetValue("Enabled", enabled, RegistryValueKind.DWord);
+        }
+
+        [Fact]
+        public void NotificationsTurnedOnInTheirKeyAreNotOfferedAgain()
+        {
+            SetNotificationsEnabled(1);
+            _server.Write(0, true, "1.2.0");
+            new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
+            var prompt = WaitForPrompt();
+            var enableButton = (Button)typeof(UpdateMimeTor).GetField("btnEnableNotifications", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt);
+
+            Assert.False((bool)prompt.Invoke(new Func<bool>(() => enableButton.Enabled)));
+        }
+
         [Fact]
         public void EnableNotificationsRemovesTheKeyAndRemindMeLaterCloses()
         {
-            const string notificationsKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\C:/ProgramData/MimeTor/Mimetor.exe";
-            Registry.CurrentUser.CreateSubKey(notificationsKeyPath).Dispose();
+            SetNotificationsEnabled(0);
             _server.Write(0, true, "1.2.0");
             new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
             var prompt = WaitForPrompt();
@@ -85,6 +104,19 @@ namespace MimeTor.Tests
             Thread.Sleep(500);
             Assert.Empty(Application.OpenForms.OfType<UpdateMimeTor>());
             Assert.False(File.Exists(installerPath));
+        }
+
+        [Fact]
+        public void TheStartsUpgradeCheckPassesOverAMissingKey()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(Properties.Settings.Default.REG_PATH, false);
+            Globals.ISREADY = false;
+            var context = (MimeTorContext)FormatterServices.GetUninitializedObject(typeof(MimeTorContext));
+            var initializeContext = typeof(MimeTorContext).GetMethod("InitializeContext", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Tray.Invoke(() => initializeContext.Invoke(context, null));
+
+            Assert.True(Globals.ISREADY);
         }
 
         [Fact]
