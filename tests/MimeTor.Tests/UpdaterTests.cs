@@ -21,6 +21,7 @@ namespace MimeTor.Tests
             foreach (var prompt in Application.OpenForms.OfType<UpdateMimeTor>().ToList())
                 prompt.Invoke(new Action(prompt.Close));
             File.Delete(installerPath);
+            Registry.CurrentUser.DeleteSubKeyTree(notificationsKeyPath, false);
             _server.Dispose();
         }
 
@@ -67,20 +68,24 @@ namespace MimeTor.Tests
 
         private const string notificationsKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\C:/ProgramData/MimeTor/Mimetor.exe";
 
-        private static void SetNotificationsEnabled(int enabled)
+        /// <summary>
+        /// Sets the per-app notifications value as Windows keeps it, has the server offer an
+        /// update and returns the prompt with its enable button.
+        /// </summary>
+        private (UpdateMimeTor, Button) OfferUpdateWithNotifications(int enabled)
         {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(notificationsKeyPath))
                 key.SetValue("Enabled", enabled, RegistryValueKind.DWord);
+            _server.Write(0, true, "1.2.0");
+            new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
+            var prompt = WaitForPrompt();
+            return (prompt, (Button)typeof(UpdateMimeTor).GetField("btnEnableNotifications", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt));
         }
 
         [Fact]
         public void NotificationsTurnedOnInTheirKeyAreNotOfferedAgain()
         {
-            SetNotificationsEnabled(1);
-            _server.Write(0, true, "1.2.0");
-            new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
-            var prompt = WaitForPrompt();
-            var enableButton = (Button)typeof(UpdateMimeTor).GetField("btnEnableNotifications", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt);
+            var (prompt, enableButton) = OfferUpdateWithNotifications(1);
 
             Assert.False((bool)prompt.Invoke(new Func<bool>(() => enableButton.Enabled)));
         }
@@ -88,11 +93,7 @@ namespace MimeTor.Tests
         [Fact]
         public void EnableNotificationsRemovesTheKeyAndRemindMeLaterCloses()
         {
-            SetNotificationsEnabled(0);
-            _server.Write(0, true, "1.2.0");
-            new MimeTorUpdater(ManagementServer.DeviceCid).CheckForUpdate();
-            var prompt = WaitForPrompt();
-            var enableButton = (Button)typeof(UpdateMimeTor).GetField("btnEnableNotifications", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prompt);
+            var (prompt, enableButton) = OfferUpdateWithNotifications(0);
             Assert.True((bool)prompt.Invoke(new Func<bool>(() => enableButton.Enabled)));
 
             prompt.Invoke(new Action(enableButton.PerformClick));
