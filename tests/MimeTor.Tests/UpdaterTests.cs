@@ -107,15 +107,22 @@ namespace MimeTor.Tests
             Assert.False(File.Exists(installerPath));
         }
 
+        /// <summary>
+        /// Runs MimeTorContext's InitializeContext on the tray's UI thread, as the start does.
+        /// </summary>
+        private static void InitializeContext()
+        {
+            var context = (MimeTorContext)FormatterServices.GetUninitializedObject(typeof(MimeTorContext));
+            var initializeContext = typeof(MimeTorContext).GetMethod("InitializeContext", BindingFlags.NonPublic | BindingFlags.Instance);
+            Tray.Invoke(() => initializeContext.Invoke(context, null));
+        }
+
         [Fact]
         public void TheStartsUpgradeCheckPassesOverAMissingKey()
         {
             Registry.LocalMachine.DeleteSubKeyTree(Properties.Settings.Default.REG_PATH, false);
             Globals.ISREADY = false;
-            var context = (MimeTorContext)FormatterServices.GetUninitializedObject(typeof(MimeTorContext));
-            var initializeContext = typeof(MimeTorContext).GetMethod("InitializeContext", BindingFlags.NonPublic | BindingFlags.Instance);
-
-            Tray.Invoke(() => initializeContext.Invoke(context, null));
+            InitializeContext();
 
             Assert.True(Globals.ISREADY);
         }
@@ -132,10 +139,7 @@ namespace MimeTor.Tests
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             string downloaded = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Properties.Settings.Default.UPDATER_NAME);
             File.WriteAllText(downloaded, "installer");
-            var context = (MimeTorContext)FormatterServices.GetUninitializedObject(typeof(MimeTorContext));
-            var initializeContext = typeof(MimeTorContext).GetMethod("InitializeContext", BindingFlags.NonPublic | BindingFlags.Instance);
-
-            Tray.Invoke(() => initializeContext.Invoke(context, null));
+            InitializeContext();
 
             Assert.Null(MimeTorKey().GetValue("Upgrading"));
             Assert.Equal("False", MimeTorKey().GetValue("IsUpdateDownloadComplete"));
