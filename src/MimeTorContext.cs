@@ -234,17 +234,20 @@ namespace MimeTor {
 
         /// <summary>
         /// Returns once token is cancelled. It checks the pipe every second and re-initialises it
-        /// with a fresh token source, linked to token, whenever it is disconnected.
+        /// with a fresh token source, linked to token and released when its session ends, whenever
+        /// it is disconnected.
         /// </summary>
         static private void LaunchPipeClient(CancellationToken token)
         {
-            Globals.pipeClient.InitializePipes(CancellationTokenSource.CreateLinkedTokenSource(token));
+            using (var session = CancellationTokenSource.CreateLinkedTokenSource(token))
+                Globals.pipeClient.InitializePipes(session);
         
             while (!token.IsCancellationRequested)
             {
                 if (!Globals.pipeClient.IsConnected()) {
 
-                    Globals.pipeClient.InitializePipes(CancellationTokenSource.CreateLinkedTokenSource(token));
+                    using (var session = CancellationTokenSource.CreateLinkedTokenSource(token))
+                        Globals.pipeClient.InitializePipes(session);
                 }
 
                 Thread.Sleep(1000);
