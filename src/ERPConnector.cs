@@ -29,7 +29,7 @@ namespace MimeTor
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
             string versionWithoutRevision = $"{version.Major}.{version.Minor}.{version.Build}";
             _baseEndpoint = Properties.Settings.Default.API_BASE_URL;
-            _userAgentString = $"MimeTor/{versionWithoutRevision}".ToString();
+            _userAgentString = $"MimeTor/{versionWithoutRevision}";
             _ed25519Key = new CryptographicKey();
             _registryPath = Properties.Settings.Default.REG_PATH;
             // The IDs and license come from the registry when the object is built; a missing key
@@ -74,7 +74,7 @@ namespace MimeTor
 
         private CryptographicKey _defaultEd25519Key { get; set; }
 
-        // The device litense provided by the administrator to the site
+        // The device license provided by the administrator to the site
         private string _deviceLicense { get; set; }
 
         // device cid stored in the registry
@@ -191,7 +191,7 @@ namespace MimeTor
 
             // The whole PEM text, header lines included, is base64-encoded, not just the raw key
             // bytes.
-            var b64pubkey = Convert.ToBase64String(Encoding.ASCII.GetBytes(registrationKeyPem.TrimEnd()));
+            var b64pubkey = Convert.ToBase64String(Encoding.ASCII.GetBytes(registrationKeyPem));
             string registrationBody = JsonConvert.SerializeObject(new
             {
                 // No device CID is present so need to supply a license
@@ -239,8 +239,8 @@ namespace MimeTor
 
                         // The body is read before the status is checked so that msg holds the
                         // server's text even on an error.
-                        var overrideResponse = httpClient.Send(new HttpRequestMessage(HttpMethod.Post, url.ToString()) { Content = new StringContent(registrationBody, Encoding.UTF8, "application/json") });
-                        string registrationResponse = overrideResponse.Content.ReadAsStringAsync().Result;
+                        var response = httpClient.Send(new HttpRequestMessage(HttpMethod.Post, url.ToString()) { Content = new StringContent(registrationBody, Encoding.UTF8, "application/json") });
+                        string registrationResponse = response.Content.ReadAsStringAsync().Result;
                         if (!String.IsNullOrEmpty(registrationResponse))
                         {
                             msg = WebUtility.HtmlDecode(registrationResponse);
@@ -249,7 +249,7 @@ namespace MimeTor
                         }
                         // Only 200 stores the IDs; after that IsDeviceRegistered returns true and
                         // later calls skip the network.
-                        switch (overrideResponse.StatusCode)
+                        switch (response.StatusCode)
                         {
                             case HttpStatusCode.OK:
                                 JObject o = JObject.Parse(registrationResponse);
@@ -276,13 +276,12 @@ namespace MimeTor
                             // For a non-2xx code not listed above, EnsureSuccessStatusCode throws
                             // below and the HttpRequestException handler replaces msg.
                             default:
-                                HttpStatusCode statusCode = overrideResponse.StatusCode;
                                 msg = registrationResponse;
                                 break;
                         }
 
                         // Ensure we always get a success response from the server
-                        overrideResponse.EnsureSuccessStatusCode();
+                        response.EnsureSuccessStatusCode();
                     }
                     return true;
                 }
@@ -308,7 +307,7 @@ namespace MimeTor
             {
                 // msg is left as it was, which may be the server body, and this is logged only at
                 // Debug level.
-                Serilog.Log.ForContext("Tag", logTag).Debug((string)$"Error with MimeTor registration on port {_activePort}: {e.Message}");
+                Serilog.Log.ForContext("Tag", logTag).Debug($"Error with MimeTor registration on port {_activePort}: {e.Message}");
             }
             Serilog.Log.ForContext("Tag", logTag).Information(msg);
             return false;
@@ -348,9 +347,9 @@ namespace MimeTor
                 {
                     httpClient.DefaultRequestHeaders.Add("User-Agent", _userAgentString);
                     Serilog.Log.ForContext("Tag", logTag).Information("User Agent String: " + _userAgentString);
-                    var overrideRequest = new HttpRequestMessage(HttpMethod.Get, url.ToString());
-                    var overrideResponse = httpClient.Send(overrideRequest);
-                    string responseBody = overrideResponse.Content.ReadAsStringAsync().Result;
+                    var request = new HttpRequestMessage(HttpMethod.Get, url.ToString());
+                    var response = httpClient.Send(request);
+                    string responseBody = response.Content.ReadAsStringAsync().Result;
                     if (!String.IsNullOrEmpty(responseBody))
                     {
                         msg = WebUtility.HtmlDecode(responseBody);
@@ -358,20 +357,19 @@ namespace MimeTor
                         Serilog.Log.ForContext("Tag", logTag).Information(msg);
                     }
 
-                    if (overrideResponse.StatusCode == HttpStatusCode.OK)
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
                         return responseBody;
                     }
-                    HttpStatusCode statusCode = overrideResponse.StatusCode;
                     msg = responseBody;
                     // Throws for any non-2xx code, which is caught below so the call returns an
                     // empty string.
-                    overrideResponse.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
                 }
             }
             catch (Exception e)
             {
-                Serilog.Log.ForContext("Tag", logTag).Debug((string)$"Error with MimeTor registration on port {_activePort}: {e.Message}");
+                Serilog.Log.ForContext("Tag", logTag).Debug($"Error with MimeTor registration on port {_activePort}: {e.Message}");
             }
             Serilog.Log.ForContext("Tag", logTag).Information(msg);
             return String.Empty;
@@ -606,7 +604,7 @@ namespace MimeTor
                         
                         httpClient.DefaultRequestHeaders.Add("X-MimeTor-Version", getMimeTorVersion());
 
-                        // body is empty, authorization is done through pasteo
+                        // body is empty, authorization is done through Paseto
                         var request = new HttpRequestMessage(HttpMethod.Get, url);
 
                         var response = httpClient.Send(request);
@@ -715,7 +713,7 @@ namespace MimeTor
                     {
                         httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Paseto", authHeader);
                         httpClient.DefaultRequestHeaders.Add("User-Agent", _userAgentString);
-                        // body is empty, authorization is done through pasteo
+                        // body is empty, authorization is done through Paseto
                         var request = new HttpRequestMessage(HttpMethod.Get, url);
 
                         var response = httpClient.Send(request);
