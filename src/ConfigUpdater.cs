@@ -115,7 +115,7 @@ namespace MimeTor
                     mlVersion = (string)Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH)?.GetValue("DisplayVersion"),
                     name = Environment.MachineName,
                     windowsVersion = Environment.OSVersion.VersionString,
-                    cpuArchitechture = RuntimeInformation.OSArchitecture.ToString(),
+                    cpuArchitecture = RuntimeInformation.OSArchitecture.ToString(),
                     dotNetFrameworksInstalled = new List<string> { RuntimeInformation.FrameworkDescription },
                     dotNetRuntimesInstalled = new List<string> { Environment.Version.ToString() },
                     vcRedistributablesInstalled = InstalledProducts("Visual C++")

@@ -7,18 +7,17 @@ using System.Security.Cryptography.X509Certificates;
 namespace MimeTor
 {
     /// <summary>
-    /// One network interface; the JsonProperty names, not the underscored property names, are the
-    /// JSON keys.
+    /// One network interface; the JsonProperty names are the JSON keys.
     /// </summary>
     public class Interface
     {
         [JsonProperty("name")]
-        public string _name { get; set; }
+        public string Name { get; set; }
         [JsonProperty("mac")]
-        public string _mac { get; set; }
+        public string Mac { get; set; }
         [JsonProperty("ip")]
-        public string _ip { get; set; }
+        public string Ip { get; set; }
         [JsonProperty("type")]
-        public string _type { get; set; }
+        public string Type { get; set; }
     }
 }

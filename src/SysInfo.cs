@@ -15,7 +15,7 @@ namespace MimeTor
         [JsonProperty("windows_version")]
         public string? windowsVersion { get; set; }
         [JsonProperty("cpu_architecture")]
-        public string? cpuArchitechture { get; set; }
+        public string? cpuArchitecture { get; set; }
         [JsonProperty("dotnet_frameworks_installed")]
         public List<string>? dotNetFrameworksInstalled { get; set; }
         [JsonProperty("dotnet_runtimes_installed")]
