@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using MimeTor.Properties;
-using Str = MimeTor.Properties.Settings;
 
 namespace MimeTor
 {
@@ -33,8 +32,8 @@ namespace MimeTor
         private IniData? data;
         private const int SW_RESTORE = 9;
         private static string logTag = "TrayStatusAndMenu";
-        private static readonly string SC_INSTALLER = Str.Default.SC_INSTALLER;
-        private static readonly string REMOTE_SUPPORT_URL = Str.Default.REMOTE_SUPPORT_URL;
+        private static readonly string SC_INSTALLER = Settings.Default.SC_INSTALLER;
+        private static readonly string REMOTE_SUPPORT_URL = Settings.Default.REMOTE_SUPPORT_URL;
 
         private NotifyIcon? trayIcon;
         private bool isToastHandlerRegistered = false;
@@ -98,7 +97,7 @@ namespace MimeTor
 
             // Put it all together
 
-            ( trayIcon.ContextMenuStrip).Items.AddRange(new ToolStripItem[] { aboutMenu, remoteSupport, launchLogCabin });
+            trayIcon.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { aboutMenu, remoteSupport, launchLogCabin });
 
         }
 
@@ -117,7 +116,7 @@ namespace MimeTor
         {
             // These defaults feed the fallback dialog. loggedInUser keeps whatever value was set
             // before a failure.
-            var sslEnabled = false;
+            var loggingEnabled = false;
             string loggedInUser = "";
             try
             {
@@ -134,15 +133,15 @@ namespace MimeTor
                 String MapleIP = (String)mimetorKey.GetValue("CachedIP");
                 // Only the part before the first ':' of the credentials is shown.
                 loggedInUser = EncryptionManager.decrypt(data.GetKey("Settings.credentials")).Split(new Char[] { ':' })[0];
-                // The flag passed as sslEnabled comes from the enable-logging key. Any value other
-                // than "true" (case-insensitive) counts as off.
+                // loggingEnabled comes from the enable-logging key. Any value other than "true"
+                // (case-insensitive) counts as off.
                 if ((EncryptionManager.decrypt(data.GetKey("Settings.enable-logging")).ToLower() == "true"))
                 { 
-                    sslEnabled = true; 
+                    loggingEnabled = true; 
                 }
                 else
                 {
-                    sslEnabled = false;
+                    loggingEnabled = false;
                 }
 
                 // Throws if CachedIP is null or has no ':', which sends the handler to the
@@ -152,12 +151,12 @@ namespace MimeTor
                                          + MapleIP.Split(new Char[] { ':' })[1];
 
                 // Create the AboutMimeTor object with values from config data
-                new AboutMimeTor(proxyIp, MapleIP, loggedInUser, sslEnabled).Show();
+                new AboutMimeTor(proxyIp, MapleIP, loggedInUser, loggingEnabled).Show();
 
             } catch(Exception ex)
             {
                 // If there is an error reading from config data, just show the dialog with IP address N/A
-                new AboutMimeTor("Unknown filter", "Unknown IP", loggedInUser, sslEnabled).Show();
+                new AboutMimeTor("Unknown filter", "Unknown IP", loggedInUser, loggingEnabled).Show();
             }
             
         }
@@ -200,7 +199,7 @@ namespace MimeTor
                     
                     // Any other socket error tells the user the portal is unreachable. Exceptions
                     // that are not SocketException propagate to the caller.
-                    if (exc.NativeErrorCode.Equals(11001))
+                    if (exc.SocketErrorCode == SocketError.HostNotFound)
                     {
                         // The host actually does not have an A record or is unavail
 
@@ -214,7 +213,7 @@ namespace MimeTor
 
 
                     }
-                    else if (exc.NativeErrorCode.Equals(10013))
+                    else if (exc.SocketErrorCode == SocketError.AccessDenied)
                     {
                             // SSL got blocked, swap to the http port
                             port = 8040;
@@ -270,10 +269,10 @@ namespace MimeTor
         /// Checks whether health check was successful and the appropriate tray icon 
         /// </summary>
         /// <param name="success">Bool whether health check.</param>
-        public void ShowConnectedIcon(bool trueOrFalse)
+        public void ShowConnectedIcon(bool success)
         {
             // Needs trayIcon, so it throws if called before Initialize.
-            if (trueOrFalse)
+            if (success)
             {
                 trayIcon.Icon = Properties.Resources._mimetor_canadian;
 
