@@ -65,7 +65,6 @@ namespace MimeTor {
         {
             {
                 var cancellationTokenSource = new CancellationTokenSource();
-                string tag = "MimeTorContext";
                 ConfigUpdater updater = new ConfigUpdater();
 
 
@@ -400,22 +399,22 @@ namespace MimeTor {
 
                 // The disc bytes are read before the fetch and again after it, so the comparison
                 // shows whether the fetch changed them.
-                byte[] configDataInRegistry = configUpdater.getConfigDataFromDisc();
+                byte[] configDataBeforeFetch = configUpdater.getConfigDataFromDisc();
                 String licenseKey = (String)Registry.LocalMachine
                                 .OpenSubKey(Settings.Default.REG_PATH, true)
                                 .GetValue("License");
 
 
-                String configData = "";
+                String msg = "";
 
 
-                if (configUpdater.getConfigFromServer(licenseKey, ref configData))
+                if (configUpdater.getConfigFromServer(licenseKey, ref msg))
                 {
                     
                     byte[] configDataFromDisc = configUpdater.getConfigDataFromDisc();
 
 
-                    if (FileEquals(configDataInRegistry, configDataFromDisc) && isThisVersionPosted)
+                    if (FileEquals(configDataBeforeFetch, configDataFromDisc) && isThisVersionPosted)
                     {
                         Serilog.Log.ForContext("Tag", logTag)
                                 .Information("No need to post update.");
@@ -470,7 +469,7 @@ namespace MimeTor {
                 {
                     // These are exact server messages; any change in their wording stops the clock
                     // dialog from appearing.
-                    if (configData == "Client is unauthorized, and cannot access NTP time server. Please try setting correct time manually" || configData == "Cannot set system clock")
+                    if (msg == "Client is unauthorized, and cannot access NTP time server. Please try setting correct time manually" || msg == "Cannot set system clock")
                     {
                         MessageBox.Show("Your system clock is not set correctly, and MimeTor is not able to sync it automatically. Please set the correct time manually, and run the MimeTor installer again.", 
                                          "Error", 

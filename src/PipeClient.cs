@@ -344,13 +344,11 @@ namespace MimeTor
                             // in the last argument passed to ShowToast.
                             if (pipeData.message == PipeMessage.NOTIFICATION)
                             {
-                                String title =  "Notification";
-                                Globals.TrayStatusAndMenu.ShowToast(title, pipeData.modifier1, false);
+                                Globals.TrayStatusAndMenu.ShowToast("Notification", pipeData.modifier1, false);
                             }
                             else if(pipeData.message == PipeMessage.STICKY_NOTIFICATION)
                             {
-                                String title =  "Notification";
-                                Globals.TrayStatusAndMenu.ShowToast(title, pipeData.modifier1, true);
+                                Globals.TrayStatusAndMenu.ShowToast("Notification", pipeData.modifier1, true);
                             }
                             else if (pipeData.message == PipeMessage.OPEN_TERMS_AND_CONDITIONS)
                             {
@@ -462,12 +460,12 @@ namespace MimeTor
                         // refused one throws. Either case ends in the catch below, and the pass
                         // repeats.
                         using RegistryKey mlRootKey = Registry.LocalMachine.OpenSubKey(Properties.Settings.Default.REG_PATH, true);
-                        String deviceGuid = (string)mlRootKey.GetValue("License");
-                        string subdomain = "";
+                        String license = (string)mlRootKey.GetValue("License");
+                        string msg = "";
 
                         // A false result shows nothing and leaves IsConfigUptodate unchanged, and
                         // the loop tries again.
-                        if (mlUpdater.getConfigFromServer(deviceGuid, ref subdomain))
+                        if (mlUpdater.getConfigFromServer(license, ref msg))
                         {
                             // check to see if we need to restart (has the file changed?)
                             byte[] newConfigFile = mlUpdater.getConfigDataFromDisc();
@@ -482,7 +480,7 @@ namespace MimeTor
                                     LoggingConfiguration.LevelSwitch.MinimumLevel = Serilog.Events.LogEventLevel.Information;
 
                                 Log.ForContext("Tag", logTag).Information("Device configuration Updated Successfully");
-                                mlUpdater.postConfigChanged(deviceGuid);
+                                mlUpdater.postConfigChanged(license);
                                 Globals.TrayStatusAndMenu.ShowToast("Update check complete", "Device configuration updated successfully");
                                 MimeTorContext.RestartMimeTor();
                             }
