@@ -48,11 +48,11 @@ namespace MimeTor {
             
             // 8 random bytes sent as the nonce, so tokens made within the same second still
             // differ.
-            var randomString = new byte[8];
+            var nonce = new byte[8];
 
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(randomString);
+                rng.GetBytes(nonce);
             }
 
             DateTime now = DateTime.UtcNow;
@@ -72,12 +72,12 @@ namespace MimeTor {
 
 
             var token = new PasetoBuilder()
-                .Use(ProtocolVersion.V4, Purpose.Public)
+                .Use(version, Purpose.Public)
                 .WithKey(_ed25519Key.GetKeyPair().SecretKey) //used for signing and verification 
                 .AddClaim("user_cid", "00000000-0000-0000-0000-000000000000") //user_id username,user email, or Odoo Cid
                 .AddClaim("sub", "mimetor") //application name or appliance CID if logged into an appliance
                 .AddClaim("sub_cid", deviceCid) // MimeTor CID
-                .AddClaim("nonce", randomString)
+                .AddClaim("nonce", nonce)
                 .NotBefore(notBefore) //skew so prevent coordination issues between servers
                 .IssuedAt(now) //To Chrono<Utc>
                 .Expiration(exp) // expires 3 minutes from now

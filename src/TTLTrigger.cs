@@ -57,14 +57,14 @@ namespace MimeTor
                     // takes the "no authority" path.
                     if (result.Authorities.Count > 0)
                     {
-                        Log.ForContext("Tag", logTag).Information($"Found {result.Authorities.Count.ToString()} Authoritative Answer(s)");
+                        Log.ForContext("Tag", logTag).Information($"Found {result.Authorities.Count} Authoritative Answer(s)");
 
                         String servername = "";
-                        foreach (var authorities in result.Authorities)
+                        foreach (var authority in result.Authorities)
                         {
-                            if (authorities.RecordType == ResourceRecordType.SOA)
+                            if (authority.RecordType == ResourceRecordType.SOA)
                             {
-                                servername = ((DnsClient.Protocol.SoaRecord)authorities).MName.ToString().TrimEnd('.');
+                                servername = ((SoaRecord)authority).MName.ToString().TrimEnd('.');
                                 if (servername != "" && servername != null)
                                 {
                                     Log.ForContext("Tag", logTag).Information($"Found Authoritative Name Server at: {servername}");
@@ -79,7 +79,7 @@ namespace MimeTor
                         // Only the first address is used. An empty list throws here and lands in
                         // the 10-minute fallback.
                         Log.ForContext("Tag", logTag).Information("Using " + ipAddresses[0]);
-                        var ns = new NameServer(IPAddress.Parse(ipAddresses[0].ToString()));
+                        var ns = new NameServer(ipAddresses[0]);
                         result = new LookupClient(ns).Query(hostName, QueryType.A, QueryClass.IN);
                         Int32 TTL = 0;
                         if (result != null)
@@ -89,9 +89,9 @@ namespace MimeTor
 
                                 // The first answer with a nonzero TTL wins, whatever its record
                                 // type.
-                                foreach (var answers in result.Answers)
+                                foreach (var answer in result.Answers)
                                 {
-                                    TTL = answers.TimeToLive;
+                                    TTL = answer.TimeToLive;
                                     if (TTL != 0)
                                     {
                                         // For example, a TTL of 300 schedules the trigger 5
