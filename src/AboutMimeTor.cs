@@ -187,7 +187,7 @@ namespace MimeTor
 
         private void btnShowLogs_Click(object sender, EventArgs e)
         {
-            LogViewer lv = new LogViewer();
+            new LogViewer();
             this.Close();
         }
 

@@ -357,7 +357,7 @@ namespace MimeTor
 							new XAttribute("folderdatasourcerecursive", "false"),
 							new XAttribute("folderdatasourcepattern", string.Empty),
 							new XElement("datasource",
-								new XAttribute("file", @"C:\Programdata\MimeTor\Mimetor.log"),
+								new XAttribute("file", logFilePath),
 								new XAttribute("followtail", "true"),
 								new XAttribute("showlinenumbers", "false"),
 								new XAttribute("showdeltatimes", "true"),

@@ -113,7 +113,7 @@ namespace MimeTor
                         if (validLicenseMessage == "Client is unauthorized, and cannot access NTP time server. Please try setting correct time manually" ||
                             validLicenseMessage == "Cannot set system clock")
                         {
-                            DialogResult ntpMessage = MessageBox.Show("Your system clock is not set correctly, and MimeTor is not able to sync it automatically. Please set the correct time manually.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Your system clock is not set correctly, and MimeTor is not able to sync it automatically. Please set the correct time manually.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         else
                         {
@@ -152,7 +152,7 @@ namespace MimeTor
                 }
                 else
                 {
-                    MessageBox.Show("Cannot verify license\n" + we.Message.ToString());
+                    MessageBox.Show("Cannot verify license\n" + we.Message);
                 }
                 button1.Text = "Activate MimeTor";
                 button1.Enabled = true;
@@ -161,7 +161,7 @@ namespace MimeTor
             {
                 button1.Text = "Activate MimeTor";
                 button1.Enabled = true;
-                MessageBox.Show("Cannot verify license\n" + ex.Message.ToString());
+                MessageBox.Show("Cannot verify license\n" + ex.Message);
             }
         }
 
