@@ -22,8 +22,8 @@ namespace MimeTor
         private NetworkInterface ActiveAdapter { get; set; }
 
         // Alternate DNS Servers
-        private List<System.Net.IPAddress> IpV4AlternateAddresses { get; set; }
-        private List<System.Net.IPAddress> IpV6AlternateAddresses { get; set; }
+        private List<IPAddress> IpV4AlternateAddresses { get; set; }
+        private List<IPAddress> IpV6AlternateAddresses { get; set; }
 
         public AlternateDnsCheck()
         {
